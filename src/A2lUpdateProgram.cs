@@ -49,18 +49,18 @@ ulong x=default(ulong),y=default(ulong);
                             switch(m.Type){
                                 case UpdateType.AttributeFault: 
                                     global::System.Console.ForegroundColor = global::System.ConsoleColor.Red;
-                                    global::System.Console.WriteLine("{0} {1} {2:0.0}%",m.AddressRef.Name,m.AddressRef.Type,(float)i / (float)c);
+                                    global::System.Console.WriteLine("{0} {1} {2:0.0%}",m.AddressRef.Name,m.AddressRef.Type,(float)i / (float)c);
                                     break;
                                 case UpdateType.ValueFault: 
                                     global::System.Console.ForegroundColor = global::System.ConsoleColor.Green;
-                                    global::System.Console.WriteLine("{0} {1} {2:0.0}%",m.AddressRef.Name,m.AddressRef.Type,(float)i / (float)c);
+                                    global::System.Console.WriteLine("{0} {1} {2:0.0%}",m.AddressRef.Name,m.AddressRef.Type,(float)i / (float)c);
                                     break;
                                 case UpdateType.WrongValue:
                                 case UpdateType.MissingValue:
                                     global::System.Console.ForegroundColor = global::System.ConsoleColor.Yellow;
                                     // Shows the address from the description file next to the
                                     // address found in the linked file, both as eight hex digits.
-                                    global::System.Console.WriteLine("0x{0:X08},{1:X08} {2} {3} {4:0.0}%",m.AddressRef.Address,m.Address,m.AddressRef.Name,m.AddressRef.Type,(float)i / (float)c);
+                                    global::System.Console.WriteLine("0x{0:X08},{1:X08} {2} {3} {4:0.0%}",m.AddressRef.Address,m.Address,m.AddressRef.Name,m.AddressRef.Type,(float)i / (float)c);
                                     break;
                             }
                         }
