@@ -11,7 +11,7 @@ namespace bravelia.ASAP2
         public string Name { get; set; }
         public string Type { get; set; }
         public ulong Address { get; set; }
-        // The address in the text; Index -1 where there is none.
+        // The address in the text; -1 for none.
         public int Index { get; set; } = -1;
         public int Length { get; set; }
     }
@@ -27,7 +27,7 @@ namespace bravelia.ASAP2
     public class A2LParser : IDisposable
     {
         public A2LProject Project { get; private set; }
-        // Latin1 maps each byte to one char, so the text is written back byte for byte.
+        // Latin1, so the text is written back byte for byte.
         public string Text { get; private set; }
 
         public bool parse(string fileName, bool throwOnError){
